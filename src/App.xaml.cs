@@ -1,0 +1,5 @@
+namespace MigrateSharePointToWordPress {
+    
+    public partial class App : System.Windows.Application {
+    }
+}

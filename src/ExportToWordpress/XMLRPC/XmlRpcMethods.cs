@@ -1,0 +1,141 @@
+using System;
+using CookComputing.XmlRpc;
+
+namespace ExportToWordpress.XMLRPC
+{
+	[XmlRpcMissingMapping(MappingAction.Ignore)]
+	public struct TaxonomyContent
+	{
+		public string name;
+		public string taxonomy;
+		public string slug;
+		public string description;
+		public TaxonomyContent(bool initialize)
+		{
+			// Assigning to this first zeroes every field, which C# requires before a struct
+			// constructor returns. The bool argument only selects this constructor.
+			this = new TaxonomyContent();
+			// Default to category.
+			taxonomy = "category";
+		}
+	}
+	/// <summary>
+	/// A comment payload. Because of the Ignore mapping, fields left null are omitted when sending
+	/// and absent members are tolerated when receiving.
+	/// </summary>
+	[XmlRpcMissingMapping(MappingAction.Ignore)]
+	public struct Comment
+	{
+		public string content;
+		public string author;
+		public string author_url;
+		public string author_email;
+		public string status;
+		public int comment_parent;
+		public DateTime date_created_gmt;
+		public string comment_id;
+		public string parent;
+		public string user_id;
+		public DateTime dateCreated;
+		public string link;
+		public string post_id;
+		public string post_title;
+		public string author_ip;
+		public string type;
+
+		public Comment(bool initialize)
+		{
+			// Status defaults to "approve", so imported comments appear without moderation.
+			this = new Comment();
+			status = "approve";
+		}
+	}
+
+	/// <summary>
+	/// Post payload. The constructor gives empty arrays rather than null for categories, keywords
+	/// and custom fields, and opens comments and pings.
+	/// </summary>
+	[XmlRpcMissingMapping(MappingAction.Ignore)]
+	public struct NewPostContent
+	{
+		public string title;
+		public string description;
+		public string post_type;
+		public DateTime dateCreated;
+		public DateTime date_Created_gmt;
+		public string[] categories;
+		public string[] mt_keywords;
+		public string mt_excerpt;
+		public string mt_text_more;
+		public string mt_allow_comments;
+		public string mt_allow_pings;
+		public string wp_slug;
+		public string wp_password;
+		public string wp_author_id;
+		public string wp_author_display_name;
+		public string post_status;
+		public string wp_post_format;
+		public bool sticky;
+		public CustomField[] custom_fields;
+		public Enclosure enclosure;
+		public bool published;
+
+		public NewPostContent(bool initialize)
+		{
+			this = new NewPostContent();
+			categories = new string[] { };
+			mt_keywords = new string[] { };
+			custom_fields = new CustomField[] { };
+			post_type = "post";
+			mt_allow_comments = "open";
+			mt_allow_pings = "open";
+		}
+	}
+
+	[XmlRpcMissingMapping(MappingAction.Ignore)]
+	public struct WordpressFile
+	{
+		public string name;
+		public string type;
+		public byte[] bits;
+		public bool overwrite;
+		public string url;
+
+		[System.Runtime.InteropServices.DllImport("urlmon.dll", EntryPoint = "FindMimeFromData", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+		private static extern UInt32 FindMimeFromData(
+			UInt32 pBC,
+			[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)] string pwzUrl,
+			[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray)] byte[] pBuffer,
+			UInt32 cbSize,
+			[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)] string pwzMimeProposed,
+			UInt32 dwMimeFlags,
+			out UInt32 ppwzMimeOut,
+			UInt32 dwReserverd
+		);
+
+		/// <summary>
+		/// The MIME type is sniffed from at most the first 256 bytes with urlmon's
+		/// FindMimeFromData. The unmanaged string is freed with CoTaskMem after copying. Any
+		/// failure, including null bits, yields "unknown/unknown".
+		/// </summary>
+		internal string SetMimeType(WordpressFile wordpressImage)
+		{
+			byte[] bytes = wordpressImage.bits;
+			try
+			{
+				UInt32 mimetype;
+				FindMimeFromData(0, null, bytes, (UInt32)Math.Min(bytes.Length, 256), null, 0, out mimetype, 0);
+				var mimeTypePtr = new IntPtr(mimetype);
+				var mime = System.Runtime.InteropServices.Marshal.PtrToStringUni(mimeTypePtr);
+				System.Runtime.InteropServices.Marshal.FreeCoTaskMem(mimeTypePtr);
+				// The "x-" prefix is removed, for example "image/x-png" becomes "image/png". Every
+				// occurrence in the string is removed, not only the prefix.
+				return mime.Replace("x-", string.Empty);
+			}
+			catch (Exception)
+			{
+				return "unknown/unknown";
+			}
+		}
+	}
+}
