@@ -138,4 +138,105 @@ namespace ExportToWordpress.XMLRPC
 			}
 		}
 	}
+
+	/// <summary>
+	/// The calls of WordPress's XML-RPC API that the migration and the cleanup use.
+	/// </summary>
+	public interface IWordpressXmlRpc
+	{
+		[XmlRpcMethod("wp.uploadFile")]
+		WordpressFile newImage(string blogid, string username, string password, WordpressFile theImage, bool overwrite);
+
+		[XmlRpcMethod("wp.getMediaLibrary")]
+		MediaItem[] getMediaLibrary(string blogid, string username, string password, MediaFilter filter);
+
+		[XmlRpcMethod("metaWeblog.newPost")]
+		string newPost(string blogid, string username, string password, NewPostContent content, bool publish);
+
+		[XmlRpcMethod("metaWeblog.editPost")]
+		bool editPost(string postid, string username, string password, NewPostContent content, bool publish);
+
+		[XmlRpcMethod("wp.newComment")]
+		int newComment(string blogid, string username, string password, int post_id, Comment comment);
+
+		[XmlRpcMethod("wp.editComment")]
+		bool editComment(string blogid, string username, string password, int comment_id, Comment comment);
+
+		[XmlRpcMethod("wp.newTerm")]
+		string newTerm(string blogid, string username, string password, TaxonomyContent content);
+
+		[XmlRpcMethod("wp.getComments")]
+		Comment[] getComments(string blogid, string username, string password, CommentFilter filter);
+
+		[XmlRpcMethod("wp.deleteComment")]
+		bool deleteComment(string blogid, string username, string password, int comment_id);
+
+		[XmlRpcMethod("metaWeblog.getRecentPosts")]
+		Post[] getRecentPosts(string blogid, string username, string password, int numberOfPosts);
+
+		[XmlRpcMethod("wp.deletePost")]
+		bool deletePost(string blogid, string username, string password, int post_id);
+
+		[XmlRpcMethod("wp.getTerms")]
+		Term[] getTerms(string blogid, string username, string password, string taxonomy, TermFilter filter);
+
+		[XmlRpcMethod("wp.deleteTerm")]
+		bool deleteTerm(string blogid, string username, string password, string taxonomy, int term_id);
+	}
+
+	[XmlRpcMissingMapping(MappingAction.Ignore)]
+	public struct MediaFilter
+	{
+		public int offset;
+		public int number;
+		public string parent_id;
+	}
+
+	[XmlRpcMissingMapping(MappingAction.Ignore)]
+	public struct MediaItem
+	{
+		public string attachment_id;
+		public string link;
+	}
+
+	[XmlRpcMissingMapping(MappingAction.Ignore)]
+	public struct CommentFilter
+	{
+		public int offset;
+		public int number;
+	}
+
+	[XmlRpcMissingMapping(MappingAction.Ignore)]
+	public struct TermFilter
+	{
+		public bool hide_empty;
+		public int offset;
+		public int number;
+	}
+
+	[XmlRpcMissingMapping(MappingAction.Ignore)]
+	public struct Term
+	{
+		public string term_id;
+		public string name;
+	}
+
+	[XmlRpcMissingMapping(MappingAction.Ignore)]
+	public struct CustomField
+	{
+	}
+
+	[XmlRpcMissingMapping(MappingAction.Ignore)]
+	public struct Enclosure
+	{
+	}
+
+	/// <summary>
+	/// A post as getRecentPosts returns it; only its id is read.
+	/// </summary>
+	[XmlRpcMissingMapping(MappingAction.Ignore)]
+	public struct Post
+	{
+		public string postid;
+	}
 }
