@@ -36,8 +36,7 @@ namespace MigrateSharePointToWordPress.Controls
         }
 
         /// <summary>
-        /// The PasswordBox in the XAML has no binding, so this property holds only what a caller
-        /// assigns.
+        /// The PasswordBox cannot be bound, so PasswordChanged copies its password here.
         /// </summary>
         public string Password
         {
@@ -71,6 +70,11 @@ namespace MigrateSharePointToWordPress.Controls
                 return CredentialCache.DefaultNetworkCredentials;
             else
                 return new NetworkCredential(UsernameInput.Text, PasswordInput.Password);
+        }
+
+        private void PasswordInput_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            Password = PasswordInput.Password;
         }
 
         /// <summary>

@@ -152,7 +152,8 @@ namespace MigrateSharePointToWordPress.Destination
 		/// </summary>
 		void CreatePost(BlogPost blogPost, MediaItem[] mediaItems)
 		{
-			foreach (var localResource in blogPost.LocalResources.Where(r => r.AlreadyUploaded == false))
+			// Links to other posts stay in the body until ModifyLocalPostReferences rewrites them.
+			foreach (var localResource in blogPost.LocalResources.Where(r => r.AlreadyUploaded == false && r.SourcePostId == 0))
 			{
 				var fileName = Path.GetFileName(localResource.OriginalSourceUrl);
 				// SingleOrDefault throws if two library items share a file name. MediaItem is a
@@ -263,10 +264,9 @@ namespace MigrateSharePointToWordPress.Destination
 			foreach (var resource in blogPost.LocalResources)
 			{
 				if (resource.SourcePostId == 0) continue;
-				// SourcePostId is compared with DestinationId, so a link counts as resolved only
-				// if those two ids are equal. SingleOrDefault throws if more than one post
-				// matches.
-				var remoteBlogPost = blogPosts.SingleOrDefault(p => p.DestinationId == resource.SourcePostId);
+				// SourcePostId is the linked post's old ID. SingleOrDefault throws if more than one
+				// post matches.
+				var remoteBlogPost = blogPosts.SingleOrDefault(p => p.ID == resource.SourcePostId);
 				if (remoteBlogPost == null)
 				{
 					_log.Error("A post with the old ID " + resource.SourcePostId + " could not be found", null);
@@ -277,7 +277,7 @@ namespace MigrateSharePointToWordPress.Destination
 				NewPostContent postContent = blogPost.GetPostContent();
 				// The post is edited once per resolved link, each time with the whole body
 				// rewritten so far.
-				_xmlRpcProxy.editPost(BlogId, _credentials.Username, _credentials.Password, postContent, true);
+				_xmlRpcProxy.editPost(blogPost.DestinationId.ToString(), _credentials.Username, _credentials.Password, postContent, true);
 			}
 		}
 

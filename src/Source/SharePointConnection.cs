@@ -378,10 +378,10 @@ namespace MigrateSharePointToWordPress.Source
             {
                 using (var responseStream = response.GetResponseStream())
                 {
-                    using (var reader = new StreamReader(responseStream, Encoding.Default))
+                    using (var memory = new MemoryStream())
                     {
-                        var pageContent = reader.ReadToEnd();
-                        data = Encoding.Default.GetBytes(pageContent);
+                        responseStream.CopyTo(memory);
+                        data = memory.ToArray();
                     }
                 }
             }
