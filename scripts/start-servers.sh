@@ -20,6 +20,7 @@ define('DB_USER', 'wordpress');
 define('DB_PASSWORD', 'wordpress');
 define('DB_HOST', 'localhost');
 define('WP_CONTENT_DIR', '/usr/share/wordpress/wp-content');
+define('DISABLE_WP_CRON', true);
 PHP
 rm -rf /usr/share/wordpress/wp-content/uploads
 php -r '
