@@ -27,23 +27,19 @@ namespace CookComputing.XmlRpc
 
     public enum MappingAction
     {
-        Ignore,
-        Error
+        Ignore
     }
 
     /// <summary>
     /// Members of a struct that are null are left out when sending, and members that a response
-    /// holds but the struct lacks are skipped when receiving.
+    /// holds but the struct lacks are skipped when receiving; this client always does both.
     /// </summary>
     [AttributeUsage(AttributeTargets.Struct | AttributeTargets.Class)]
     public class XmlRpcMissingMappingAttribute : Attribute
     {
         public XmlRpcMissingMappingAttribute(MappingAction action)
         {
-            Action = action;
         }
-
-        public MappingAction Action { get; }
     }
 
     public class XmlRpcException : ApplicationException
