@@ -156,10 +156,10 @@ namespace MigrateSharePointToWordPress.Destination
 			foreach (var localResource in blogPost.LocalResources.Where(r => r.AlreadyUploaded == false && r.SourcePostId == 0))
 			{
 				var fileName = Path.GetFileName(localResource.OriginalSourceUrl);
-				// SingleOrDefault throws if two library items share a file name. MediaItem is a
+				// The first library item with the same file name is reused. MediaItem is a
 				// struct, so "not found" is a default value with a null link, not a null
 				// reference.
-				var mediaItem = mediaItems.SingleOrDefault(i => Path.GetFileName(i.link) == fileName);
+				var mediaItem = mediaItems.FirstOrDefault(i => Path.GetFileName(i.link) == fileName);
 				if (!String.IsNullOrEmpty(mediaItem.link))
 				{
 					_log.Verbose(fileName + " already exists at the Destination.");
@@ -170,9 +170,9 @@ namespace MigrateSharePointToWordPress.Destination
 				{
 					UploadResource(_xmlRpcProxy, localResource);
 				}
-				// After a swallowed upload fault DestinationUrl may be null, and string.Replace
-				// with a null new value removes the old text.
-				blogPost.Body = blogPost.Body.Replace(localResource.OriginalSourceUrl, localResource.DestinationUrl);
+				// After a swallowed upload fault DestinationUrl is null, and the link keeps its
+				// source URL.
+				blogPost.Body = blogPost.Body.Replace(localResource.OriginalSourceUrl, localResource.DestinationUrl ?? localResource.OriginalSourceUrl);
 			}
 
 			NewPostContent wpPost = blogPost.GetPostContent();

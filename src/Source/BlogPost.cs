@@ -56,7 +56,8 @@ namespace MigrateSharePointToWordPress.Source
             ID = Convert.ToInt32(row.Attribute("ows_ID").Value);
 
             Title = row.GetAttributeValue("ows_Title");
-            Body = row.GetAttributeValue("ows_Body");
+            // A row without a body gives an empty one, which the patterns and link searches can read.
+            Body = row.GetAttributeValue("ows_Body") ?? string.Empty;
             // Falls back to ows_PostCategory when ows_Categories is absent.
             var attr = (row.GetAttributeValue("ows_Categories") ?? row.GetAttributeValue("ows_PostCategory"));
             Tags = attr.GetLookupValues();

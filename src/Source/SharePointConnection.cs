@@ -234,8 +234,8 @@ namespace MigrateSharePointToWordPress.Source
 
             } while (!string.IsNullOrEmpty(commentsConfig.PageSize));
 
-            if (post.Comments.Count != 0)
-                _log.Info($"\tGot {post.Comments.Count} comments.");
+            if (comments.Count != 0)
+                _log.Info($"\tGot {comments.Count} comments.");
 
             return comments;
         }
@@ -293,9 +293,9 @@ namespace MigrateSharePointToWordPress.Source
             }
             catch (SoapException ex)
             {
-                // Rewraps the exception so the server's detail text shows in the message; the
-                // original stays as the inner exception.
-                throw new Exception(ex.Message + Environment.NewLine + ex.Detail.InnerText, ex);
+                // Rewraps the exception so the server's detail text, if any, shows in the message;
+                // the original stays as the inner exception.
+                throw new Exception(ex.Message + Environment.NewLine + ex.Detail?.InnerText, ex);
             }
         }
         
@@ -308,15 +308,15 @@ namespace MigrateSharePointToWordPress.Source
             var uri = new Uri(this.BlogUrl);
             // Matches "Post.aspx?Id=n" links under the post list, with or without host, and
             // captures n as the linked post.
-            var postIdRegWithDomain = new Regex("(?<url>" + PostListServerRelativeUrl + "/Post.aspx\\?Id=(?<id>\\d+))", RegexOptions.IgnoreCase);
+            var postIdRegWithDomain = new Regex("(?<url>" + Regex.Escape(PostListServerRelativeUrl) + "/Post.aspx\\?Id=(?<id>\\d+))", RegexOptions.IgnoreCase);
             // Any attribute value starting with "/". It needs at least two characters after the
             // slash, so ="/a" is skipped and ="/ab" matches.
             var srcRegNoDomain = new Regex("=\"(?<url>/(.)[^\"]+)");
-            var srcRegWithDomain = new Regex("=\"(?<url>" + uri.AbsoluteUri + "/(.)[^\"]+)");
+            var srcRegWithDomain = new Regex("=\"(?<url>" + Regex.Escape(uri.AbsoluteUri) + "/(.)[^\"]+)");
             Regex srcRegWithDomainNonSsl = null;
             // On https sites, http copies of the same address are matched too.
             if (uri.Scheme == "https")
-                srcRegWithDomainNonSsl = new Regex("=\"(?<url>" + uri.AbsoluteUri.Replace("https", "http") + "/(.)[^\"]+)");
+                srcRegWithDomainNonSsl = new Regex("=\"(?<url>" + Regex.Escape(uri.AbsoluteUri.Replace("https", "http")) + "/(.)[^\"]+)");
 
             // Every post body, including the referenced post's own, is searched for each such URL.
             // A post can therefore end up referring to itself.

@@ -19,7 +19,7 @@ namespace MigrateSharePointToWordPress.Tests
             var posts = Migrate(SourceCredentials(), Worker(reports));
 
             Assert.Contains(reports, r => r.Output == "Migration complete");
-            Assert.Equal(new[] { 1, 2, 3, 4 }, posts.Select(p => p.ID));
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, posts.Select(p => p.ID));
             var categories = ((object[])Rest("/wp/v2/categories&per_page=100")).Cast<dynamic>().ToDictionary(c => (int)c["id"], c => (string)c["name"]);
             var migrated = posts.Select(p => Rest("/wp/v2/posts/" + p.DestinationId)).ToList();
             var expected = new[]
@@ -28,6 +28,7 @@ namespace MigrateSharePointToWordPress.Tests
                 ("Picture post", "2012-04-01T09:00:00", "Tech"),
                 ("Linking post", "2012-05-01T12:30:00", "News Tech"),
                 ("Archive link", "2012-06-01T08:00:00", "Tech"),
+                ("Empty post", "2012-07-01T08:00:00", "News"),
             };
             for (int i = 0; i < expected.Length; i++)
             {
@@ -46,6 +47,11 @@ namespace MigrateSharePointToWordPress.Tests
 
             Assert.Contains("href=\"" + WordPressUrl + "/?p=" + posts[0].DestinationId + "\"", (string)migrated[2]["content"]["rendered"]);
             Assert.Contains("href=\"" + WordPressUrl + "/?p=" + posts[1].DestinationId + "\"", (string)migrated[3]["content"]["rendered"]);
+
+            // A second run, with two older uploads named image.png in the library.
+            Sql("INSERT INTO wp_posts (post_type, post_status, guid, post_title, post_content, post_excerpt, to_ping, pinged, post_content_filtered) VALUES "
+                + string.Join(", ", new[] { "2019", "2020" }.Select(year => "('attachment', 'inherit', '" + WordPressUrl + "/wp-content/uploads/" + year + "/01/image.png', 'image', '', '', '', '', '')")));
+            Migrate(SourceCredentials(), Worker(reports));
         }
 
         [Fact]

@@ -82,7 +82,7 @@ namespace MigrateSharePointToWordPress.Tests
                 File.Delete(replaceStrings);
             }
 
-            Assert.Equal(new[] { 1, 2, 3, 4 }, posts.Select(p => p.ID));
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, posts.Select(p => p.ID));
             Assert.Equal("<p>Welcome to the migrated blog.</p>", posts[0].Body);
             Assert.Equal(SharePointUrl + "/blog/Lists/Photos/image.png", posts[1].LocalResources.Single().SourceUrl);
             Assert.Equal(1, posts[2].LocalResources.Single().SourcePostId);
@@ -90,15 +90,19 @@ namespace MigrateSharePointToWordPress.Tests
         }
 
         [Fact]
-        public void MigrationSkipsAnExistingCategoryAndReportsALinkToAPostNotMigrated()
+        public void MigrationSkipsAnExistingCategoryAndReportsALinkToAPostNotMigratedOrAFileRefused()
         {
             var reports = new List<ProgressReport>();
-            var post = new BlogPost { Title = "Orphan link", Body = "<a href=\"/blog/Lists/Posts/Post.aspx?Id=99\">gone</a>", Tags = new List<string> { "Uncategorized" }, Published = new DateTime(2013, 1, 1) };
+            var worker = Worker(reports);
+            var post = new BlogPost { Title = "Orphan link", Body = "<a href=\"/blog/Lists/Posts/Post.aspx?Id=99\">gone</a> <a href=\"/blog/SitePages/Home.aspx\">home</a>", Tags = new List<string> { "Uncategorized" }, Published = new DateTime(2013, 1, 1) };
             post.AddResource(new LocalResource(SourceCredentials().Url, "/blog/Lists/Posts/Post.aspx?Id=99") { SourcePostId = 99 });
+            post.AddResource(new LocalResource(SourceCredentials().Url, "/blog/SitePages/Home.aspx"));
 
-            new WordPressConnection(DestinationCredentials, null, Worker(reports)).MigrateData(new List<BlogPost> { post });
+            new WordPressConnection(DestinationCredentials, new SharePointConnection(SourceCredentials(), worker), worker).MigrateData(new List<BlogPost> { post });
 
             Assert.Contains(reports, r => r.Output == "A post with the old ID 99 could not be found");
+            Assert.Contains(reports, r => r.Output != null && r.Output.StartsWith("Cannot upload the file '/blog/SitePages/Home.aspx'"));
+            Assert.Contains("href=\"/blog/SitePages/Home.aspx\"", post.Body);
             Assert.Equal("Migration complete", reports.Last().Output);
             Assert.NotEqual(0, post.DestinationId);
         }

@@ -103,13 +103,13 @@ namespace ExportToWordpress.XMLRPC
 
 		[System.Runtime.InteropServices.DllImport("urlmon.dll", EntryPoint = "FindMimeFromData", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 		private static extern UInt32 FindMimeFromData(
-			UInt32 pBC,
+			IntPtr pBC,
 			[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)] string pwzUrl,
 			[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray)] byte[] pBuffer,
 			UInt32 cbSize,
 			[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)] string pwzMimeProposed,
 			UInt32 dwMimeFlags,
-			out UInt32 ppwzMimeOut,
+			out IntPtr ppwzMimeOut,
 			UInt32 dwReserverd
 		);
 
@@ -123,9 +123,8 @@ namespace ExportToWordpress.XMLRPC
 			byte[] bytes = wordpressImage.bits;
 			try
 			{
-				UInt32 mimetype;
-				FindMimeFromData(0, null, bytes, (UInt32)Math.Min(bytes.Length, 256), null, 0, out mimetype, 0);
-				var mimeTypePtr = new IntPtr(mimetype);
+				IntPtr mimeTypePtr;
+				FindMimeFromData(IntPtr.Zero, null, bytes, (UInt32)Math.Min(bytes.Length, 256), null, 0, out mimeTypePtr, 0);
 				var mime = System.Runtime.InteropServices.Marshal.PtrToStringUni(mimeTypePtr);
 				System.Runtime.InteropServices.Marshal.FreeCoTaskMem(mimeTypePtr);
 				// The "x-" prefix is removed, for example "image/x-png" becomes "image/png". Every
