@@ -168,7 +168,7 @@ namespace MigrateSharePointToWordPress.Source
                 // returned comment is then routed to its post by PostID.
                 comments = GetComments(listConfig, blogPosts.First());
 
-                //转移到每个 post
+                //hand each comment to its post
                 foreach (var comment in comments)
                 {
                     // SingleOrDefault throws if two posts share an ID. Comments whose PostID
@@ -188,7 +188,7 @@ namespace MigrateSharePointToWordPress.Source
             //stop indeterminate progress
             _worker.ReportProgress(new ProgressReport(ProgressReport.Indeterminate.Deactivate));
 
-            // 新的列表按 ID 排序
+            // The new list is sorted by ID
             var posts = blogPosts.OrderBy(p => p.ID).ToList();
             return posts;
         }
@@ -197,7 +197,7 @@ namespace MigrateSharePointToWordPress.Source
         {
             var comments = new List<BlogComment>();
 
-            //设置 List 配置
+            //set up the comments list config
             var commentsConfig = postsConfig.GetCommentsConfig(post);
 
             // Execute the CAML query.
@@ -212,9 +212,9 @@ namespace MigrateSharePointToWordPress.Source
                     comments.Add(new BlogComment(row));
                 }
 
-                //是否有数据
+                //the page's data element
                 var dataElement = commentRoot.Descendants(XName.Get("data", _rs.ToString())).First();
-                //下一页位置
+                //position of the next page
                 var nextpos = dataElement.Attribute("ListItemCollectionPositionNext");
                 if (nextpos != null)
                 {
