@@ -57,8 +57,7 @@ namespace MigrateSharePointToWordPress
         /// </summary>
         public static string ToSlug(this string str)
         {
-            str = str.Replace(" ", string.Empty);
-            return str;
+            return str.Replace(" ", string.Empty);
         }
 
         /// <summary>

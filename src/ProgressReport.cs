@@ -48,10 +48,8 @@ namespace MigrateSharePointToWordPress
             if (total == 0)
                 return;
 
-            decimal progressPercentage = (decimal)(progress * 100) / total;
-
             IsPercentage = true;
-            Percentage = (int)progressPercentage;
+            Percentage = progress * 100 / total;
         }
     }
 }

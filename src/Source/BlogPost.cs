@@ -136,8 +136,7 @@ namespace MigrateSharePointToWordPress.Source
             // treated as regular expressions.
             foreach (var replacement in _replaceStrings)
             {
-                var s = Regex.Replace(value, replacement.Key, replacement.Value);
-                value = s;
+                value = Regex.Replace(value, replacement.Key, replacement.Value);
             }
             return value;
         }
