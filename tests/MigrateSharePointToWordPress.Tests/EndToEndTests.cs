@@ -10,7 +10,7 @@ using static MigrateSharePointToWordPress.Tests.Servers;
 
 namespace MigrateSharePointToWordPress.Tests
 {
-    public class JobTests
+    public class EndToEndTests
     {
         [Fact]
         public void StartMigrationMovesPostsCommentsFilesAndLinks()
