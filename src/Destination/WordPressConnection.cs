@@ -81,7 +81,7 @@ namespace MigrateSharePointToWordPress.Destination
 				overwrite = false
 			};
 			// The MIME type is guessed from the content rather than from the file name.
-			image.type = image.SetMimeType(image);
+			image.type = image.GetMimeType(image);
 
 			WordpressFile result;
 			try

@@ -118,7 +118,7 @@ namespace ExportToWordpress.XMLRPC
 		/// FindMimeFromData. The unmanaged string is freed with CoTaskMem after copying. Any
 		/// failure, including null bits, yields "unknown/unknown".
 		/// </summary>
-		internal string SetMimeType(WordpressFile wordpressImage)
+		internal string GetMimeType(WordpressFile wordpressImage)
 		{
 			byte[] bytes = wordpressImage.bits;
 			try
