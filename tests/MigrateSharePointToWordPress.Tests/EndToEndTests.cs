@@ -49,8 +49,9 @@ namespace MigrateSharePointToWordPress.Tests
             Assert.Contains("href=\"" + WordPressUrl + "/?p=" + posts[1].DestinationId + "\"", (string)migrated[3]["content"]["rendered"]);
 
             // A second run, with two older uploads named image.png in the library.
-            Sql("INSERT INTO wp_posts (post_type, post_status, guid, post_title, post_content, post_excerpt, to_ping, pinged, post_content_filtered) VALUES "
-                + string.Join(", ", new[] { "2019", "2020" }.Select(year => "('attachment', 'inherit', '" + WordPressUrl + "/wp-content/uploads/" + year + "/01/image.png', 'image', '', '', '', '', '')")));
+            Sql("INSERT INTO wp_posts (post_type, post_status, guid, post_title, post_content, post_excerpt, to_ping, pinged, post_content_filtered) "
+                + "SELECT 'attachment', 'inherit', CONCAT(option_value, '/wp-content/uploads/', year, '/01/image.png'), 'image', '', '', '', '', '' "
+                + "FROM wp_options, (SELECT '2019' AS year UNION SELECT '2020') AS years WHERE option_name = 'siteurl'");
             Migrate(SourceCredentials(), Worker(reports));
         }
 
